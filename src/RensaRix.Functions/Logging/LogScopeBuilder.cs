@@ -1,0 +1,115 @@
+using ValviRex.Extensions.Logging;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json;
+using Microsoft.Extensions.Logging;
+
+internal sealed class LogScopeBuilder : ILogScopeBuilder, IDisposable
+{
+    private const string ScopeNamePrefix = "__";
+
+    private readonly List<Func<ILogger, IDisposable?>> eagerScopes = new();
+    private readonly List<Func<ILogger, IDisposable?>> namedLazyScopes = new();
+    private readonly Dictionary<string, object?> properties = new();
+    private readonly Stack<IDisposable?> scopes = new();
+
+    public LogScopeBuilder(string name, ILogger logger)
+    {
+        ScopeName = name;
+        Logger = logger ?? throw new ArgumentNullException(nameof(logger));
+    }
+
+    internal IStopWatch? Watch { get; set; }
+
+    public string ScopeName { get; }
+    public ILogger Logger { get; }
+
+    public IDisposable? Begin()
+    {
+        if (ScopeName != null)
+        {
+            var scope = Logger.BeginScope(this.ScopeName);
+            this.scopes.Push(scope);
+        }
+
+        foreach (var eagerScopeFactory in this.eagerScopes)
+        {
+            var scope = eagerScopeFactory(this.Logger);
+            this.scopes.Push(scope);
+        }
+
+        if (this.properties.Any())
+        {
+            var scope = this.Logger.BeginScope(this.properties.OrderBy(it => it.Key));
+            this.scopes.Push(scope);
+        }
+
+        foreach (var namedLazyScopeFactory in this.namedLazyScopes)
+        {
+            var scope = namedLazyScopeFactory(this.Logger);
+            this.scopes.Push(scope);
+        }
+
+        return this;
+    }
+
+    internal static string ToDotNetScope(string? name) => $"{ScopeNamePrefix}{name}";
+
+    public ILogScopeBuilder WithObject(string name, object? value)
+    {
+        var key = ToDotNetScope(name);
+        var serializedValue = JsonSerializer.Serialize(value);
+        this.properties[key] = serializedValue;
+        return this;
+    }
+
+    public ILogScopeBuilder WithProperty(params (string name, object value)[] properties)
+    {
+        foreach ((string name, var value) in properties)
+        {
+            var key = ToDotNetScope(name);
+            this.properties[key] = value;
+        }
+
+        return this;
+    }
+
+    public ILogScopeBuilder WithProperty(IDictionary<string, object?> properties)
+    {
+        foreach (var it in properties)
+        {
+            var key = ToDotNetScope(it.Key);
+            this.properties[key] = it.Value;
+        }
+        return this;
+    }
+
+    public ILogScopeBuilder WithScopeMessage(string messageFormat, params object?[] args)
+    {
+        this.eagerScopes.Add(learn => learn.BeginScope(messageFormat, args));
+        return this;
+    }
+
+    public ILogScopeBuilder WithState<TState>(TState state) where TState : notnull
+    {
+        this.eagerScopes.Add(learn => learn.BeginScope(state));
+        return this;
+    }
+
+    public ILogScopeBuilder WithTime(Predicate<long>? condition = null, LogLevel logLevel = LogLevel.Information)
+    {
+        this.namedLazyScopes.Add(learn =>
+            new Analyze(this.ScopeName, condition, learn, logLevel, this.Watch).Start());
+        return this;
+    }
+
+    public void Dispose()
+    {
+        while (this.scopes.Count > 0)
+        {
+            var scope = this.scopes.Pop();
+            scope?.Dispose();
+        }
+    }
+}
