@@ -64,7 +64,7 @@ internal sealed class LogScopeBuilder : ILogScopeBuilder, IDisposable
         return this;
     }
 
-    public ILogScopeBuilder WithProperty(params (string name, object value)[] properties)
+    public ILogScopeBuilder WithProperty(params (string Name, object)[] properties)
     {
         foreach ((string name, var value) in properties)
         {

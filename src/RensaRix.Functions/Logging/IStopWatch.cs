@@ -1,0 +1,10 @@
+namespace ValviRex.Extensions.Logging;
+
+internal interface IStopWatch
+{
+    void Start();
+
+    void Stop();
+
+    long ElapsedMilliseconds { get; }
+}
