@@ -27,7 +27,7 @@ namespace ValviRex.Extensions.Logging
                         outerLabel = text;
                     } else if (
                         scope is IOrderedEnumerable<KeyValuePair<string, object>> list
-                        && list.FirstOrDefault(kvp => kvp.Key == LogScopeBuilderExtensions.ScopeName)
+                        && list.FirstOrDefault(kvp => kvp.Key == LogScopeBuilderExtensions.InternalDetailsPropertyName)
                               .Value?.ToString() is { } detailText)
                     {
                         outerDetails = detailText;

@@ -9,7 +9,7 @@ namespace ValviRex.Extensions.Logging
 {
     internal sealed class LogScopeBuilder : ILogScopeBuilder, IDisposable
     {
-        private const string DetailsPropertyName = "__";
+        private const string PropertyNamePrefix = "__";
 
         private IStopwatch           _stopwatch;
         private readonly List<Func<ILogger, IDisposable>> ScopesBeforeTime = new List<Func<ILogger, IDisposable>>();
@@ -72,7 +72,7 @@ namespace ValviRex.Extensions.Logging
 
         internal static string ToInternalName( string name )
         {
-            return string.Concat( DetailsPropertyName, name );
+            return string.Concat( PropertyNamePrefix, name );
         }
 
         public ILogScopeBuilder WithObject( string name, object value )

@@ -6,9 +6,9 @@ namespace ValviRex.Extensions.Logging
 {
     public static class LogScopeBuilderExtensions
     {
-        private const string ScopeNameInternal = "Details";
+        private const string DetailsPropertyName = "Details";
 
-        internal static string ScopeName => LogScopeBuilder.ToInternalName( LogScopeBuilderExtensions.ScopeNameInternal );
+        internal static string InternalDetailsPropertyName => LogScopeBuilder.ToInternalName( LogScopeBuilderExtensions.DetailsPropertyName );
 
         public static ILogScopeBuilder Scope(
           this ILogger log,
@@ -25,7 +25,7 @@ namespace ValviRex.Extensions.Logging
             }
 
             builder.WithProperty(
-                ( LogScopeBuilderExtensions.ScopeNameInternal, Details ) );
+                ( LogScopeBuilderExtensions.DetailsPropertyName, Details ) );
 
             return builder;
         }
