@@ -37,34 +37,23 @@ namespace ValviRex.Extensions.Logging
         {
             if ( Details is { } )
             {
-                var details =
-                    Logger.BeginScope( Details );
-
-                DisposableStack.Push( details );
+                DisposableStack.Push( Logger.BeginScope( Details ) );
             }
 
             foreach ( var scopeFuture in ScopesBeforeTime )
             {
-                var futureDisposable =
-                    scopeFuture( Logger );
-
-                DisposableStack.Push( futureDisposable );
+                DisposableStack.Push( scopeFuture( Logger ) );
             }
 
             if ( InternalProperties.Any() )
             {
-                var internalScope = Logger.BeginScope(
-                    InternalProperties.OrderBy( pair => pair.Key ) );
-
-                DisposableStack.Push( internalScope );
+                DisposableStack.Push( Logger.BeginScope(
+                    InternalProperties.OrderBy( pair => pair.Key ) ) );
             }
 
             foreach ( var scopeFuture in ScopesAfterTimer )
             {
-                var futureDisposable =
-                    scopeFuture( Logger );
-
-                DisposableStack.Push( futureDisposable );
+                DisposableStack.Push( scopeFuture( Logger ) );
             }
 
             return this;
@@ -77,10 +66,7 @@ namespace ValviRex.Extensions.Logging
 
         public ILogScopeBuilder WithObject( string name, object value )
         {
-            var key =
-                ToInternalName( name );
-
-            InternalProperties[key] = ToJson( value );
+            InternalProperties[ToInternalName( name )] = ToJson( value );
 
             return this;
         }
@@ -120,10 +106,7 @@ namespace ValviRex.Extensions.Logging
         {
             foreach ( var (Name, obj) in properties )
             {
-                var name =
-                    ToInternalName( Name );
-
-                InternalProperties[name] = obj;
+                InternalProperties[ToInternalName( Name )] = obj;
             }
 
             return this;
@@ -133,10 +116,7 @@ namespace ValviRex.Extensions.Logging
         {
             foreach ( var pair in properties )
             {
-                var name =
-                    ToInternalName( pair.Key );
-
-                InternalProperties[name] = pair.Value;
+                InternalProperties[ToInternalName( pair.Key )] = pair.Value;
             }
 
             return this;

@@ -33,7 +33,7 @@ namespace ValviRex.Extensions.Logging
         public static ILogScopeBuilder WithIdentifier( this ILogScopeBuilder builder, out Guid identifier )
         {
             identifier = Guid.NewGuid();
-            builder.WithProperty( ( nameof(identifier), (object)identifier ) );
+            builder.WithProperty( ( nameof(identifier), identifier ) );
 
             return builder;
         }
