@@ -13,7 +13,7 @@ namespace ValviRex.Extensions.Logging
 
         private IStopwatch           _stopwatch;
         private readonly List<Func<ILogger, IDisposable>> ScopesBeforeTime = new List<Func<ILogger, IDisposable>>();
-        private readonly List<Func<ILogger, IDisposable>> ScopesAfterTimer = new List<Func<ILogger, IDisposable>>();
+        private readonly List<Func<ILogger, IDisposable>> TimerScopes = new List<Func<ILogger, IDisposable>>();
         private readonly Dictionary<string, object> InternalProperties     = new Dictionary<string, object>();
         private readonly Stack<IDisposable> DisposableStack                = new Stack<IDisposable>();
 
@@ -51,7 +51,7 @@ namespace ValviRex.Extensions.Logging
                     InternalProperties.OrderBy( pair => pair.Key ) ) );
             }
 
-            foreach ( var scopeFuture in ScopesAfterTimer )
+            foreach ( var scopeFuture in TimerScopes )
             {
                 DisposableStack.Push( scopeFuture( Logger ) );
             }
@@ -143,7 +143,7 @@ namespace ValviRex.Extensions.Logging
             System.Predicate<long> condition = null,
             LogLevel logLevel = LogLevel.Information )
         {
-            ScopesAfterTimer.Add(
+            TimerScopes.Add(
                 logger => new ActionDisposable( Details, condition, logger, logLevel, Stopwatch ).StartOperation() );
 
             return this;
