@@ -54,11 +54,11 @@ internal sealed class LogScopeBuilder : ILogScopeBuilder, IDisposable
         return this;
     }
 
-    internal static string ToDotNetScope(string? name) => $"{ScopeNamePrefix}{name}";
+    internal static string ToInternalName(string? name) => $"{ScopeNamePrefix}{name}";
 
     public ILogScopeBuilder WithObject(string name, object? value)
     {
-        var key = ToDotNetScope(name);
+        var key = ToInternalName(name);
         var serializedValue = JsonSerializer.Serialize(value);
         this.properties[key] = serializedValue;
         return this;
@@ -68,7 +68,7 @@ internal sealed class LogScopeBuilder : ILogScopeBuilder, IDisposable
     {
         foreach ((string name, var value) in properties)
         {
-            var key = ToDotNetScope(name);
+            var key = ToInternalName(name);
             this.properties[key] = value;
         }
 
@@ -79,7 +79,7 @@ internal sealed class LogScopeBuilder : ILogScopeBuilder, IDisposable
     {
         foreach (var it in properties)
         {
-            var key = ToDotNetScope(it.Key);
+            var key = ToInternalName(it.Key);
             this.properties[key] = it.Value;
         }
         return this;
@@ -87,20 +87,20 @@ internal sealed class LogScopeBuilder : ILogScopeBuilder, IDisposable
 
     public ILogScopeBuilder WithScopeMessage(string messageFormat, params object?[] args)
     {
-        this.eagerScopes.Add(learn => learn.BeginScope(messageFormat, args));
+        this.eagerScopes.Add(logger => logger.BeginScope(messageFormat, args));
         return this;
     }
 
     public ILogScopeBuilder WithState<TState>(TState state) where TState : notnull
     {
-        this.eagerScopes.Add(learn => learn.BeginScope(state));
+        this.eagerScopes.Add(logger => logger.BeginScope(state));
         return this;
     }
 
     public ILogScopeBuilder WithTime(Predicate<long>? condition = null, LogLevel logLevel = LogLevel.Information)
     {
-        this.namedLazyScopes.Add(learn =>
-            new Analyze(this.ScopeName, condition, learn, logLevel, this.Watch).Start());
+        this.namedLazyScopes.Add(logger =>
+            new Analyze(this.ScopeName, condition, logger, logLevel, this.Watch).Start());
         return this;
     }
 
