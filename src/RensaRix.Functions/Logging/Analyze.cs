@@ -39,8 +39,7 @@ internal readonly struct Analyze : IDisposable
 
         long elapsed = this.watch.ElapsedMilliseconds;
 
-        var isValued = this.condition?.Invoke(elapsed) == true;
-        if (!isValued)
+        if (this.condition?.Invoke(elapsed) != true)
         {
             return;
         }

@@ -29,26 +29,22 @@ internal sealed class LogScopeBuilder : ILogScopeBuilder, IDisposable
     {
         if (ScopeName != null)
         {
-            var scope = Logger.BeginScope(this.ScopeName);
-            this.scopes.Push(scope);
+            this.scopes.Push(Logger.BeginScope(this.ScopeName));
         }
 
         foreach (var eagerScopeFactory in this.eagerScopes)
         {
-            var scope = eagerScopeFactory(this.Logger);
-            this.scopes.Push(scope);
+            this.scopes.Push(eagerScopeFactory(this.Logger));
         }
 
         if (this.properties.Any())
         {
-            var scope = this.Logger.BeginScope(this.properties.OrderBy(it => it.Key));
-            this.scopes.Push(scope);
+            this.scopes.Push(this.Logger.BeginScope(this.properties.OrderBy(it => it.Key)));
         }
 
         foreach (var namedLazyScopeFactory in this.namedLazyScopes)
         {
-            var scope = namedLazyScopeFactory(this.Logger);
-            this.scopes.Push(scope);
+            this.scopes.Push(namedLazyScopeFactory(this.Logger));
         }
 
         return this;
@@ -58,9 +54,7 @@ internal sealed class LogScopeBuilder : ILogScopeBuilder, IDisposable
 
     public ILogScopeBuilder WithObject(string name, object? value)
     {
-        var key = ToInternalName(name);
-        var serializedValue = JsonSerializer.Serialize(value);
-        this.properties[key] = serializedValue;
+        this.properties[ToInternalName(name)] = JsonSerializer.Serialize(value);
         return this;
     }
 
@@ -68,8 +62,7 @@ internal sealed class LogScopeBuilder : ILogScopeBuilder, IDisposable
     {
         foreach ((string name, var value) in properties)
         {
-            var key = ToInternalName(name);
-            this.properties[key] = value;
+            this.properties[ToInternalName(name)] = value;
         }
 
         return this;
@@ -79,8 +72,7 @@ internal sealed class LogScopeBuilder : ILogScopeBuilder, IDisposable
     {
         foreach (var it in properties)
         {
-            var key = ToInternalName(it.Key);
-            this.properties[key] = it.Value;
+            this.properties[ToInternalName(it.Key)] = it.Value;
         }
         return this;
     }
@@ -108,8 +100,7 @@ internal sealed class LogScopeBuilder : ILogScopeBuilder, IDisposable
     {
         while (this.scopes.Count > 0)
         {
-            var scope = this.scopes.Pop();
-            scope?.Dispose();
+            this.scopes.Pop()?.Dispose();
         }
     }
 }
