@@ -4,7 +4,7 @@ using System.IO;
 using System.Reflection;
 using System.Reflection.Emit;
 
-internal sealed class wxebp
+internal sealed class ObfuscatedStrings
 {
     private delegate string StringDecoder(int key);
 
@@ -18,7 +18,7 @@ internal sealed class wxebp
 
         static StringTable()
         {
-            decoder = new StringDecoder(wxebp.yngid);
+            decoder = new StringDecoder(ObfuscatedStrings.Decode);
             Instance = new StringTable();
         }
 
@@ -40,12 +40,12 @@ internal sealed class wxebp
         }
     }
 
-    public static string yngic(int key)
+    public static string Get(int key)
     {
         return StringTable.Instance.Get(key);
     }
 
-    public static string yngid(int key)
+    public static string Decode(int key)
     {
         char[] chars = "".ToCharArray();
         int index = chars.Length;
@@ -56,7 +56,7 @@ internal sealed class wxebp
         return new string(chars);
     }
 }
-internal class wxebq
+internal class DelegateProxies
 {
     private const int TypeTokenKey = 257087427;
 
@@ -68,12 +68,12 @@ internal class wxebq
 
     private static ModuleHandle module;
 
-    static wxebq()
+    static DelegateProxies()
     {
-        module = typeof(wxebq).Assembly.ManifestModule.ModuleHandle;
+        module = typeof(DelegateProxies).Assembly.ManifestModule.ModuleHandle;
     }
 
-    public static void yngif(int typeToken, int methodToken, int fieldToken)
+    public static void CreateMethodProxy(int typeToken, int methodToken, int fieldToken)
     {
         RuntimeTypeHandle typeHandle = module.ResolveTypeHandle(typeToken ^ TypeTokenKey);
         RuntimeMethodHandle methodHandle = module.ResolveMethodHandle(methodToken ^ MethodTokenKey);
@@ -83,7 +83,7 @@ internal class wxebq
         BindMethod(field, delegateType, method);
     }
 
-    public static void yngig(int typeToken, int methodToken, int contextToken, int fieldToken)
+    public static void CreateMethodProxy(int typeToken, int methodToken, int contextToken, int fieldToken)
     {
         RuntimeTypeHandle typeHandle = module.ResolveTypeHandle(typeToken ^ TypeTokenKey);
         FieldInfo field = FieldInfo.GetFieldFromHandle(module.ResolveFieldHandle(fieldToken ^ FieldTokenKey));
@@ -92,7 +92,7 @@ internal class wxebq
         BindMethod(field, delegateType, method);
     }
 
-    public static void yngih(int typeToken, int constructorToken, int fieldToken)
+    public static void CreateConstructorProxy(int typeToken, int constructorToken, int fieldToken)
     {
         RuntimeTypeHandle typeHandle = module.ResolveTypeHandle(typeToken ^ TypeTokenKey);
         RuntimeMethodHandle constructorHandle = module.ResolveMethodHandle(constructorToken ^ ConstructorTokenKey);
@@ -102,7 +102,7 @@ internal class wxebq
         BindConstructor(field, delegateType, constructor);
     }
 
-    public static void yngii(int typeToken, int constructorToken, int contextToken, int fieldToken)
+    public static void CreateConstructorProxy(int typeToken, int constructorToken, int contextToken, int fieldToken)
     {
         RuntimeTypeHandle typeHandle = module.ResolveTypeHandle(typeToken ^ TypeTokenKey);
         FieldInfo field = FieldInfo.GetFieldFromHandle(module.ResolveFieldHandle(fieldToken ^ FieldTokenKey));
